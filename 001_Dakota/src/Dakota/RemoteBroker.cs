@@ -16,6 +16,24 @@ namespace VOEvent
 		private Thread _remoteBrokerThread;			// Thread for connection to this broker
 		private SimpleTcp _listener;				// The listener that handles requests
 
+		// Response template is used to reply to authenticate, iamalive, or nak (Broker uses it to ack).
+		internal const string responseTmpl =
+@"<?xml version='1.0' encoding='UTF-8'?>
+<trn:Transport role=""_ROL_"" version=""1.1""
+ xmlns:trn=""http://www.telescope-networks.org/xml/Transport/v1.1""
+ xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""
+ xsi:schemaLocation=""http://www.telescope-networks.org/xml/Transport/v1.1 http://www.telescope-networks.org/schema/Transport-v1.1.xsd"">
+  <Origin>_ORG_</Origin>
+  <Response>_IVO_</Response>
+  <TimeStamp>_DAT_</TimeStamp>
+  <Meta>
+    <Param name=""broker"" value=""_VER_"" />
+    <Param name=""contact"" value=""_CON_"" />
+    <Result>_RES_</Result>
+  </Meta>
+</trn:Transport>
+";
+
 		// Constructor
 		public RemoteBroker(string addr, int port)
 		{
@@ -44,23 +62,7 @@ namespace VOEvent
 		{
 			string role;
 
-			// Response template is used to reply to authenticate, iamalive, or nak.
-			string response =
-@"<?xml version='1.0' encoding='UTF-8'?>
-<trn:Transport role=""_ROL_"" version=""1.1""
- xmlns:trn=""http://www.telescope-networks.org/xml/Transport/v1.1""
- xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""
- xsi:schemaLocation=""http://www.telescope-networks.org/xml/Transport/v1.1 http://www.telescope-networks.org/schema/Transport-v1.1.xsd"">
-  <Origin>_ORG_</Origin>
-  <Response>_IVO_</Response>
-  <TimeStamp>_DAT_</TimeStamp>
-  <Meta>
-    <Param name=""broker"" value=""_VER_"" />
-    <Param name=""contact"" value=""_CON_"" />
-    <Result>_RES_</Result>
-  </Meta>
-</trn:Transport>
-";
+			string response = responseTmpl;
 			response = response.Replace("_VER_", Broker.Version);
 			response = response.Replace("_CON_", Broker.Contact);
 

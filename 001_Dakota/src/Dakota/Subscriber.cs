@@ -237,7 +237,7 @@ namespace VOEvent
 				}
 				while ( cnt > 0 );
 			}
-			while ( Alive );
+			while ( Alive && ! _disposing );
 
 			Broker.Log( "Subscriber (" + _remoteIP + ") SenderThread exited", Broker.LogLevels.Verbose );
 		}
