@@ -60,5 +60,25 @@ namespace Dakota.Tests
 				Assert.Empty( leaves.Received );
 			}
 		}
+
+		// Packets are validated before they go out: an invalid one gets a nak naming the error and
+		// reaches nobody; valid 1.1 packets, and packets in a namespace no schema covers, go through.
+		[Fact]
+		public void OnlyValidPacketsAreDistributed()
+		{
+			string invalid = BrokerFixture.Packet( "v2.0.xml" ).Replace( "role=\"test\"", "role=\"bogus\"" );
+			string v11 = BrokerFixture.Packet( "v1.1.xml" );
+			string v011 = BrokerFixture.Packet( "v2.0.xml" ).Replace( "VOEvent/v2.0", "VOEvent/v0.11" );
+			using ( TestSubscriber subscriber = new TestSubscriber() )
+			{
+				XmlElement nak = Reply( BrokerFixture.Publish( invalid ) );
+				Assert.Equal( "nak", nak.GetAttribute( "role" ) );
+				Assert.Contains( "'bogus' is invalid", nak["Meta"]["Result"].InnerText );
+				Assert.Equal( "ack", Role( BrokerFixture.Publish( v11 ) ) );
+				Assert.Equal( "ack", Role( BrokerFixture.Publish( v011 ) ) );
+				Thread.Sleep( 500 );
+				Assert.Equal( new List<string> { v11, v011 }, subscriber.WaitFor( 2 ) );
+			}
+		}
 	}
 }

@@ -8,6 +8,8 @@ using System.Reflection;
 using System.Security;
 using System.Threading;
 using System.Xml;
+using System.Xml.Schema;
+using VOEvent.Utility;
 
 namespace VOEvent
 {
@@ -27,6 +29,7 @@ namespace VOEvent
 		public static string GnuPgKeyringPath = "";
 		public static string LogFile = "";
 		public static LogLevels LogLevel = LogLevels.Normal;
+		public static bool LenientValidation = false;
 
 		private static SimpleTcp _publisherListener;		// Listener for publishers' events
 		private static Thread _publisherThread;				// Thread that runs the publisher listener
@@ -48,6 +51,7 @@ namespace VOEvent
 			GnuPgKeyringPath = ConfigurationManager.AppSettings["GnuPgKeyringPath"];
 			LogFile = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["LogFile"] );
 			LogLevel = (LogLevels) Enum.Parse( typeof(LogLevels), ConfigurationManager.AppSettings["LogLevel"] );
+			LenientValidation = bool.Parse( ConfigurationManager.AppSettings["LenientValidation"] );
 			int publisherPort = int.Parse( ConfigurationManager.AppSettings["PublisherPort"] );
 			int subscriberPort = int.Parse( ConfigurationManager.AppSettings["SubscriberPort"] );
 			Log( "Dakota " + Version + " starting as " + IVORN, LogLevels.Normal );
@@ -128,19 +132,36 @@ namespace VOEvent
 			response = response.Replace( "_IVO_", IVORN );
 
 			string origin = "unknown";
+			string error = "";
 			try
 			{
 				XmlDocument tmpDoc = new XmlDocument();
 				tmpDoc.XmlResolver = null;
 				tmpDoc.LoadXml( msg );
 				origin = tmpDoc.DocumentElement.GetAttribute("ivorn");
+
+				// Validate against the VOEvent schemas: the first error refuses the packet, warnings
+				// (such as a namespace that no schema covers) are only logged.
+				Validator validator = new Validator( delegate( object sender, ValidationEventArgs e )
+				{
+					if ( e.Severity == XmlSeverityType.Warning )
+						Log( "Validation warning: " + e.Message, LogLevels.Verbose );
+					else if ( error == "" )
+						error = "Invalid VOEvent: " + e.Message;
+				} );
+				validator.Lenient = LenientValidation;
+				validator.Validate( msg );
 			}
 			catch ( Exception ex )
 			{
+				error = "Invalid XML: " + ex.Message;
+			}
+			if ( error != "" )
+			{
 				response = response.Replace("_ROL_", "nak");
-				response = response.Replace("_ORG_", origin);
-				response = response.Replace("_RES_", SecurityElement.Escape( "Invalid XML: " + ex.Message ));
-				Log( "NAK! Garbled message from " + remIP + " failed to load as XML", LogLevels.Normal );
+				response = response.Replace("_ORG_", SecurityElement.Escape( origin ));
+				response = response.Replace("_RES_", SecurityElement.Escape( error ));
+				Log( "NAK! Message from " + remIP + " refused. " + error, LogLevels.Normal );
 				Log( msg, LogLevels.Normal );
 				return response;
 			}
