@@ -80,5 +80,34 @@ namespace Dakota.Tests
 				Assert.Equal( new List<string> { v11, v011 }, subscriber.WaitFor( 2 ) );
 			}
 		}
+
+		// With AuthenticateSubscribers, only a subscriber that signs its answer with the key of the
+		// IVORN it names is kept; one that answers unsigned, or signs with another IVORN's key, is dropped.
+		[Fact]
+		public void AuthenticateSubscribersKeepsOnlyTheRightlySigned()
+		{
+			Broker.AuthenticateSubscribers = true;
+			Broker.GnuPgKeyringPath = TestKeys.Home;
+			try
+			{
+				using ( TestSubscriber unsigned = new TestSubscriber( answer: msg => TestKeys.Transport( "authenticate", TestKeys.SubscriberIvorn ) ) )
+				using ( TestSubscriber otherKey = new TestSubscriber( answer: msg => TestKeys.Signatures( TestKeys.OtherIvorn ).Sign( TestKeys.Transport( "authenticate", TestKeys.SubscriberIvorn ) ) ) )
+				using ( TestSubscriber signed = new TestSubscriber( answer: msg => TestKeys.Signatures( TestKeys.SubscriberIvorn ).Sign( TestKeys.Transport( "authenticate", TestKeys.SubscriberIvorn ) ) ) )
+				{
+					// The broker takes subscribers in turn: once the last is kept, the others are judged
+					string packet = BrokerFixture.Packet( "v2.0.xml" );
+					for ( int i = 0; i < 40 && ! BrokerFixture.Publish( packet ).Contains( "sent to 1 subscribers" ); i++ )
+						Thread.Sleep( 250 );
+					Assert.Equal( packet, signed.WaitFor( 2 )[1] );
+					Assert.Single( unsigned.Received );
+					Assert.Single( otherKey.Received );
+					Assert.Equal( "authenticate", Role( unsigned.Received[0] ) );
+				}
+			}
+			finally
+			{
+				Broker.AuthenticateSubscribers = false;
+			}
+		}
 	}
 }

@@ -30,6 +30,7 @@ namespace VOEvent
 		public static string LogFile = "";
 		public static LogLevels LogLevel = LogLevels.Normal;
 		public static bool LenientValidation = false;
+		public static bool AuthenticateSubscribers = false;
 
 		private static SimpleTcp _publisherListener;		// Listener for publishers' events
 		private static Thread _publisherThread;				// Thread that runs the publisher listener
@@ -52,6 +53,7 @@ namespace VOEvent
 			LogFile = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["LogFile"] );
 			LogLevel = (LogLevels) Enum.Parse( typeof(LogLevels), ConfigurationManager.AppSettings["LogLevel"] );
 			LenientValidation = bool.Parse( ConfigurationManager.AppSettings["LenientValidation"] );
+			AuthenticateSubscribers = bool.Parse( ConfigurationManager.AppSettings["AuthenticateSubscribers"] );
 			int publisherPort = int.Parse( ConfigurationManager.AppSettings["PublisherPort"] );
 			int subscriberPort = int.Parse( ConfigurationManager.AppSettings["SubscriberPort"] );
 			Log( "Dakota " + Version + " starting as " + IVORN, LogLevels.Normal );
@@ -105,6 +107,11 @@ namespace VOEvent
 					TcpClient client = _subscriberListener.AcceptTcpClient();
 					Subscriber sub = new Subscriber( client );
 					Log( "Subscriber connected from " + sub.RemoteIP, LogLevels.Normal );
+					if ( AuthenticateSubscribers && ! sub.SignatureAuthenticate() )
+					{
+						sub.Dispose();			// Subscriber logged why
+						continue;
+					}
 					lock ( _subscribers )
 						_subscribers.Add( sub );
 				}

@@ -145,7 +145,8 @@ namespace VOEvent
 					{	// Ideally we can sign,  or signing isn't set up (its okay to not sign anonymously)
 						response = response.Replace("_ROL_", "authenticate");
 						response = response.Replace("_RES_", "Here is my signed response");
-						response = sigs.Sign( response );
+						if ( Broker.SignKeyId != "" )
+							response = sigs.Sign( response );
 					}
 					Broker.Log( "Replied to " + _remoteAddr + ":", Broker.LogLevels.Debug );
 					Broker.Log( response, Broker.LogLevels.Debug );

@@ -159,7 +159,7 @@ namespace VOEvent {
         public void ConnectedListener(string remAddr, int remPort, MessageHandler HandleMessage) {
             string vom = "";
 
-            while (true) {
+            while (!this._Disposing) {
                 if (this._tcpClient == null) { 
                     try {
                         _LogHdlr.Invoke("Connecting to " + remAddr + ":" + remPort + "...", true);
