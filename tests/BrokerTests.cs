@@ -38,7 +38,7 @@ namespace Dakota.Tests
 				Assert.Equal( "nak", nak.GetAttribute( "role" ) );
 				Assert.StartsWith( "Invalid XML", nak["Meta"]["Result"].InnerText );
 
-				Thread.Sleep( 500 );
+				Thread.Sleep( 500 );			// what was wrongly sent has come by now
 				Assert.Equal( new List<string> { first, second }, a.WaitFor( 2 ) );
 				Assert.Equal( new List<string> { first, second }, b.WaitFor( 2 ) );
 			}
@@ -76,7 +76,7 @@ namespace Dakota.Tests
 				Assert.Contains( "'bogus' is invalid", nak["Meta"]["Result"].InnerText );
 				Assert.Equal( "ack", Role( BrokerFixture.Publish( v11 ) ) );
 				Assert.Equal( "ack", Role( BrokerFixture.Publish( v011 ) ) );
-				Thread.Sleep( 500 );
+				Thread.Sleep( 500 );			// what was wrongly sent has come by now
 				Assert.Equal( new List<string> { v11, v011 }, subscriber.WaitFor( 2 ) );
 			}
 		}
