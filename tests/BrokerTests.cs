@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Net.Sockets;
 using System.Threading;
 using System.Xml;
 using VOEvent;
@@ -41,6 +42,20 @@ namespace Dakota.Tests
 				Thread.Sleep( 500 );			// what was wrongly sent has come by now
 				Assert.Equal( new List<string> { first, second }, a.WaitFor( 2 ) );
 				Assert.Equal( new List<string> { first, second }, b.WaitFor( 2 ) );
+			}
+		}
+
+		// A publisher that resets its connection leaves the broker listening, and each publisher's
+		// connection is closed once it has its reply
+		[Fact]
+		public void PublisherConnectionIsClosedAfterItsReplyAndAResetDoesNoHarm()
+		{
+			using ( TcpClient reset = new TcpClient( "127.0.0.1", BrokerFixture.PublisherPort ) )
+				reset.LingerState = new LingerOption( true, 0 );
+			using ( TcpClient publisher = new TcpClient( "127.0.0.1", BrokerFixture.PublisherPort ) )
+			{
+				Assert.Equal( "ack", Role( new SimpleTcp( publisher ).SendMessage( BrokerFixture.Packet( "v2.0.xml" ) ) ) );
+				Assert.Equal( 0, publisher.GetStream().Read( new byte[1], 0, 1 ) );
 			}
 		}
 

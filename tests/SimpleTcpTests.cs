@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using VOEvent;
 using Xunit;
@@ -33,6 +34,31 @@ namespace Dakota.Tests
 			Exception ex = Assert.Throws<Exception>( () => tcp.SendMessage( "<x/>" ) );
 			Assert.Equal( "Huge message size, out of sync", ex.Message );
 			peer.Join();
+			listener.Stop();
+		}
+
+		// A connected listener whose link drops while it answers connects again, as it does when a receive fails
+		[Fact]
+		public void ConnectedListenerReconnectsWhenTheLinkDropsWhileItAnswers()
+		{
+			TcpListener listener = new TcpListener( IPAddress.Loopback, 0 );
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			SimpleTcp tcp = new SimpleTcp();
+			Thread thread = new Thread( () => tcp.ConnectedListener( "127.0.0.1", port, ( msg, ip ) => { Thread.Sleep( 300 ); return msg; } ) );
+			thread.IsBackground = true;
+			thread.Start();
+
+			using ( TcpClient first = listener.AcceptTcpClient() )
+			{
+				first.GetStream().Write( BitConverter.GetBytes( IPAddress.HostToNetworkOrder( 4 ) ), 0, 4 );
+				first.GetStream().Write( Encoding.UTF8.GetBytes( "<x/>" ), 0, 4 );
+				first.LingerState = new LingerOption( true, 0 );
+			}
+			for ( int i = 0; i < 50 && ! listener.Pending(); i++ )
+				Thread.Sleep( 100 );
+			Assert.True( listener.Pending() );
+			tcp.Dispose();
 			listener.Stop();
 		}
 	}

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using VOEvent;
 using Xunit;
 
@@ -22,6 +24,21 @@ namespace Dakota.Tests
 			Assert.False( XmlSignatures.SignaturePresent( verified ) );
 
 			Assert.Throws<ApplicationException>( () => sigs.Verify( signed.Replace( "12.5", "13.5" ), false ) );
+		}
+
+		// The passphrase goes to gpg on its standard input: any local user can read a process's command line
+		[Fact]
+		public void SignKeepsThePassphraseOffTheCommandLine()
+		{
+			string gpg = Path.Combine( TestKeys.Home, "gpg-logging-args" );
+			File.WriteAllText( gpg, "#!/bin/sh\necho \"$@\" >> \"$0.log\"\nexec gpg1 \"$@\"\n" );
+			Process.Start( "chmod", "+x \"" + gpg + "\"" ).WaitForExit();
+			TestKeys.Gpg( TestKeys.Home, "--batch --gen-key", "Key-Type: RSA\nKey-Length: 1024\nName-Real: ivo://dakota.test/protected\nPassphrase: open sesame\n%commit\n" );
+			XmlSignatures sigs = new XmlSignatures( "ivo://dakota.test/protected", "open sesame" );
+			sigs.GnuPgPath = gpg;
+			sigs.GnuPgKeyringPath = TestKeys.Home;
+			Assert.True( XmlSignatures.SignaturePresent( sigs.Sign( BrokerFixture.Packet( "v2.0.xml" ) ) ) );
+			Assert.DoesNotContain( "open sesame", File.ReadAllText( gpg + ".log" ) );
 		}
 
 		[Fact]

@@ -75,7 +75,11 @@ namespace VOEvent {
         public string RemoteIP {
             get {
                 if (this._tcpClient != null) {
-                    return ((System.Net.IPEndPoint)this._tcpClient.Client.RemoteEndPoint).Address.ToString();
+                    // "" once the connection is reset, as the socket no longer knows its peer
+                    try {
+                        return ((System.Net.IPEndPoint)this._tcpClient.Client.RemoteEndPoint).Address.ToString();
+                    }
+                    catch (Exception) { }
                 }
                 return "";
             }
@@ -121,6 +125,7 @@ namespace VOEvent {
                         _tcpListener = new TcpListener(Addr, locPort);
                         _tcpListener.Start();
                     }
+                    if (this._tcpClient != null)  { this._tcpClient.Close();  this._tcpClient = null; }
                     _tcpClient = _tcpListener.AcceptTcpClient();
                     
                     if (this._Disposing)  break;
@@ -212,7 +217,16 @@ namespace VOEvent {
                     break;
                 }
                 _LogHdlr.Invoke("Sending response...", true);
-                _send(response);
+                try {
+                    _send(response);
+                }
+                catch (Exception ex) {
+                    if (this._Disposing) break;
+                    _LogHdlr.Invoke("**Lost connection to " + remAddr + ":" + remPort + " while sending response, reconnecting...", false);
+                    _LogHdlr.Invoke(ex.ToString(), true);
+                    Close();
+                    continue;
+                }
                 _LogHdlr.Invoke("...sent", true);
             } // while (true)
         }

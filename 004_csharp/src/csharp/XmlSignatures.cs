@@ -136,10 +136,11 @@ namespace VOEvent
 
 			string msg = getSignedMaterial(xml);
 			
-			// Sign the message by passing it to GnuPG via the command line...
+			// Sign the message by passing it to GnuPG via the command line, the passphrase
+			// ahead of it on standard input, where no other process can read it...
 
 			string sig;
-			sig = ExecGpg("--batch --local-user " + QuoteArgument(c_keyId) + " --passphrase " + QuoteArgument(c_passPhrase) + " --detach-sign --armor --no-tty", msg, null);
+			sig = ExecGpg("--batch --local-user " + QuoteArgument(c_keyId) + " --passphrase-fd 0 --detach-sign --armor --no-tty", c_passPhrase + "\n" + msg, null);
 
 			// Signature version replaces "^" with "\^"...
 
