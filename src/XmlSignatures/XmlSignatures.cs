@@ -206,15 +206,15 @@ namespace VOEvent
 
 			// Verify the message by passing it and the signature to GnuPG command line...
 
-			string vel = ExecGpg("--verify \"" + signatureFilePath + "\" - ", msg, signatureFilePath);
+			string gpgOutput = ExecGpg("--verify \"" + signatureFilePath + "\" - ", msg, signatureFilePath);
 
 			// Strip the gpg prefixes...
 
-			vel = Regex.Replace(vel, @"gpg: ", "");
+			gpgOutput = Regex.Replace(gpgOutput, @"gpg: ", "");
 
 			// Collect key pieces of information...
 
-			m = Regex.Match(vel, "(Signature made (.*) using (.+) key ID ([0-9A-F]+)).*(Good signature from \"(.+)\")", RegexOptions.Singleline);
+			m = Regex.Match(gpgOutput, "(Signature made (.*) using (.+) key ID ([0-9A-F]+)).*(Good signature from \"(.+)\")", RegexOptions.Singleline);
 
 			// Parse date...
 
@@ -265,9 +265,7 @@ namespace VOEvent
 
 				m = Regex.Match(xml, "(<\\?xml.*?>)");
 				string xmlDecl = m.Groups[1].Value;
-				string voe = xml.Replace(xmlDecl, xmlDecl + "\r\n<!--\r\n" + good + "\r\n" + user + "-->");
-				
-				xml = voe;
+				xml = xml.Replace(xmlDecl, xmlDecl + "\r\n<!--\r\n" + good + "\r\n" + user + "-->");
 			}
 			
 			// Remove the signature comment...
@@ -278,14 +276,14 @@ namespace VOEvent
 			
 			// Get all countersigners' user ids/ivorns...
 
-			vel = ExecGpg("--list-sigs " + c_signerKeyId, "", null);
+			gpgOutput = ExecGpg("--list-sigs " + c_signerKeyId, "", null);
 
-			string[] velt = Regex.Split(vel, "\n");
+			string[] gpgOutputLines = Regex.Split(gpgOutput, "\n");
 
-			for (int i = 0; i < velt.Length; i++)
-				if (velt[i].StartsWith("sig"))
+			for (int i = 0; i < gpgOutputLines.Length; i++)
+				if (gpgOutputLines[i].StartsWith("sig"))
 				{
-					string s1 = velt[i].Substring(34);
+					string s1 = gpgOutputLines[i].Substring(34);
 					if (s1 != c_signerUserIdList[0])
 					{
 						c_countersignerUserIdList.Add(s1);
@@ -307,8 +305,7 @@ namespace VOEvent
 		
 		private string GetIvorn(string uid)
 		{
-			string ul = uid;
-			string[] t = ul.Split(new Char[] { ' ' });
+			string[] t = uid.Split(new Char[] { ' ' });
 			
 			return t[0];
 		}
@@ -343,8 +340,8 @@ namespace VOEvent
 				throw new ApplicationException("Failed to start GPG. Is it installed on your system? Is it in your PATH?");
 			}
 
-			string sout_trimmed;
-			string serr_trimmed;
+			string sout_text;
+			string serr_text;
 			int exit;
 
 			try {
@@ -364,8 +361,8 @@ namespace VOEvent
 
 				// Read the output and wait for the application to terminate...
 
-				sout_trimmed = sout.ReadToEnd();
-				serr_trimmed = serr.ReadToEnd();
+				sout_text = sout.ReadToEnd();
+				serr_text = serr.ReadToEnd();
 				prog.WaitForExit();
 
 				// Close the .NET StreamReader's (stdout & stderr)...
@@ -390,9 +387,9 @@ namespace VOEvent
 			}
 
 			if (exit != 0)
-				throw new ApplicationException(sout_trimmed + (sout_trimmed != "" ? " " : "") + serr_trimmed);
+				throw new ApplicationException(sout_text + (sout_text != "" ? " " : "") + serr_text);
 
-			return sout_trimmed != "" ? sout_trimmed : serr_trimmed;
+			return sout_text != "" ? sout_text : serr_text;
 		}
 	}
 }
