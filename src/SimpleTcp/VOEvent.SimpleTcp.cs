@@ -228,7 +228,7 @@ namespace VOEvent {
                     continue;
                 }
                 _LogHdlr.Invoke("...sent", true);
-            } // while (true)
+            } // while (!this._Disposing)
         }
 
         //
@@ -274,10 +274,8 @@ namespace VOEvent {
         // Semi-private methods
         //
         private void _send(string smsg) {
-            Byte[] preface = new Byte[4];
-
             int len = Encoding.UTF8.GetByteCount(smsg);
-            preface = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(len));
+            Byte[] preface = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(len));
             this._tcpStream.Write(preface, 0, 4);
 
             Byte[] msg = Encoding.UTF8.GetBytes(smsg);
